@@ -181,6 +181,42 @@ public unsafe class IPTData
         sendMessageCount = 0;
         receivedMessageCount = 0;
         sendThreadIsRunning = false;
+        System.Threading.Thread sendThread = new System.Threading.Thread(new ThreadStart(SendThread));
+        sendThread.IsBackground = true;
+        sendThread.Start();
+    }
+
+    /// <summary>
+    /// The driver's send thread: hands each queued message to its station's send job.
+    /// </summary>
+    private static void SendThread()
+    {
+        // Serves the queue of the Init that started it.
+        Queue<IPTMsgQData> queue = sendQueue;
+        sendThreadIsRunning = true;
+        while (true)
+        {
+            IPTMsgQData item;
+            IPTStation station;
+            System.Threading.Monitor.Enter(queue);
+            while (queue.Count == 0)
+            {
+                System.Threading.Monitor.Wait(queue);
+            }
+            item = queue.Dequeue();
+            System.Threading.Monitor.Exit(queue);
+            System.Threading.Monitor.Enter(stationListSem);
+            StationList.TryGetValue(item.SubscriberNr, out station);
+            System.Threading.Monitor.Exit(stationListSem);
+            if (station != null)
+            {
+                station.SendData(item.Length, item.Data);
+            }
+            else
+            {
+                IPTTrace.Trace(IptDiagLvl.N, IptTL.ER, item.SubscriberNr, "IptData::SendThread: ERROR - unknown station 0x{0:X} ", new object[] { item.SubscriberNr });
+            }
+        }
     }
 
     /// <summary>

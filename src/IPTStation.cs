@@ -627,6 +627,10 @@ public unsafe partial class IPTStation : IDisposable
         this.sendSequenceNr = 0;
         this.recvSequenceNr = 0;
         this.WaitForPacket = 0;
+        if (this.secureConnection)
+        {
+            this.CreateHC128States();
+        }
         // Guards against attaching the Elapsed handlers a second time on reconnect, which would
         // make every event fire twice.
         if (!this.startsOneTime)

@@ -663,9 +663,9 @@ public unsafe partial class IPTStation : IDisposable
                 ThreadStart ts;
                 this.sendThreadIsAlive = 1;
                 ts = new ThreadStart(this.SendThread);
-                // 0x100 is the requested maximum stack size. .NET raises values below its minimum
-                // up to that minimum.
-                System.Threading.Thread thread1 = new System.Threading.Thread(ts, 0x100);
+                // The default stack size: a minimum-sized stack overflows in the frame code, the
+                // traces and the callbacks that run on this thread.
+                System.Threading.Thread thread1 = new System.Threading.Thread(ts);
                 this.newSendThread = thread1;
                 // Background, so the thread does not keep the process alive.
                 thread1.IsBackground = true;
@@ -738,7 +738,7 @@ public unsafe partial class IPTStation : IDisposable
             {
                 this.recvThreadIsAlive = 1;
                 start = new ThreadStart(this.ReceiveThread);
-                System.Threading.Thread thread1 = new System.Threading.Thread(start, 0x100);
+                System.Threading.Thread thread1 = new System.Threading.Thread(start);
                 this.newReceiveThread = thread1;
                 thread1.IsBackground = true;
                 this.newReceiveThread.Start();
@@ -1038,8 +1038,24 @@ public unsafe partial class IPTStation : IDisposable
         System.Threading.Monitor.Exit(this.reloginSemaphore);
     }
 
+    /// <summary>
+    /// Releases the timers, the HC-128 states and the scramble key. The link has to be closed
+    /// first, because its threads use them until they end.
+    /// </summary>
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
+        if (disposing)
+        {
+            this.watchdogTimer?.Dispose();
+            this.TimeoutTimer?.Dispose();
+            this.ConLifeTime_Timer?.Dispose();
+        }
+        IptModule.HC128Free(this.HCSendState);
+        IptModule.HC128Free(this.HCReceiveState);
+        this.HCSendState = null;
+        this.HCReceiveState = null;
+        IptModule.HeapFree(this.ScrambleKey);
+        this.ScrambleKey = null;
     }
 
     public void Dispose()

@@ -34,6 +34,11 @@ public static unsafe partial class IptModule
         return NativeMemory.AllocZeroed((nuint)size);
     }
 
+    public static void HeapFree(void* p)
+    {
+        NativeMemory.Free(p);
+    }
+
     public static int closesocket(ulong s)
     {
         Socket socket;

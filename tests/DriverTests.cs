@@ -101,6 +101,11 @@ public unsafe class DriverTests
         Thread.Sleep(300);
         Assert.Equal(0, reset.getLinkStatus());
         Assert.False(Link.OfflineCalls.ContainsKey(0x1019));
+        // Disposing the closed station releases its timers and scramble key.
+        System.Timers.Timer timer = (System.Timers.Timer)typeof(IPTStation).GetField("watchdogTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(reset);
+        reset.Dispose();
+        Assert.Throws<ObjectDisposedException>(() => timer.Start());
+        Assert.True(reset.getScrambleKey() == null);
 
         IPTStation idle = Link.Station(0x1029, 1);
         idle.CloseStation(IPTLogoutType.CloseConnection);

@@ -226,8 +226,7 @@ public unsafe class IPTData
     public void AddStation(uint inSubscriberNr, string pLoginName, string pPassword, int iWatchdogTime, int iWatchdogIdleTime, sbyte StationInfo, sbyte ConnectionType)
     {
         IPTStation station1 = new IPTStation();
-        IPTData globalData = GlobalData;
-        station1.Init(inSubscriberNr, pLoginName, pPassword, (ushort)iWatchdogTime, (ushort)iWatchdogIdleTime, (uint)globalData.sDriverType, (byte)StationInfo, (byte)ConnectionType);
+        station1.Init(inSubscriberNr, pLoginName, pPassword, (ushort)iWatchdogTime, (ushort)iWatchdogIdleTime, (uint)GlobalData.sDriverType, (byte)StationInfo, (byte)ConnectionType);
         // Dictionary.Add throws ArgumentException for a subscriber number that is already present.
         StationList.Add(inSubscriberNr, station1);
     }

@@ -240,14 +240,12 @@ public unsafe partial class IPTStation : IDisposable
 
     public void incrementStatisticRX(uint len)
     {
-        IptStatisticData_S iptstatisticdata_s = this.Statistics;
-        iptstatisticdata_s.lIP_RX = len + iptstatisticdata_s.lIP_RX;
+        this.Statistics.lIP_RX += len;
     }
 
     public void incrementStatisticTX(uint len)
     {
-        IptStatisticData_S iptstatisticdata_s = this.Statistics;
-        iptstatisticdata_s.lIP_TX = len + iptstatisticdata_s.lIP_TX;
+        this.Statistics.lIP_TX += len;
     }
 
     public void setCloseConnection([MarshalAs(UnmanagedType.U1)] bool state)
@@ -429,11 +427,8 @@ public unsafe partial class IPTStation : IDisposable
         this.Statistics = new IptStatisticData_S();
         this.PacketList = new Dictionary<int, IPTDataBlock_M>();
         this.SubscriberNr = 0;
-        IptNetworkStatus_S iptnetworkstatus_s;
-        IptStatisticData_S iptstatisticdata_s;
-        string str = "";
-        this.LoginName = str;
-        this.Password = str;
+        this.LoginName = "";
+        this.Password = "";
         this.WatchdogTime = 0;
         this.TimeoutTime = 0;
         this.TCPStatus = 0;
@@ -453,18 +448,16 @@ public unsafe partial class IPTStation : IDisposable
         this.ScrambleKey = (sbyte*) IptModule.HeapAlloc(0x20UL);
         this.sendJobIsRunning = new string('\0', 1);
         this.myShutdown = new string('\0', 1);
-        iptnetworkstatus_s = this.NetState;
-        iptnetworkstatus_s.devType = 0;
-        iptnetworkstatus_s.status1 = 0;
-        iptnetworkstatus_s.status2 = 0;
-        iptnetworkstatus_s.status3 = 0;
-        iptnetworkstatus_s.status4 = 0;
-        iptnetworkstatus_s.status5 = 0;
-        iptnetworkstatus_s.status6 = "0";
-        iptnetworkstatus_s.status7 = "0";
-        iptstatisticdata_s = this.Statistics;
-        iptstatisticdata_s.lIP_RX = 0;
-        iptstatisticdata_s.lIP_TX = 0;
+        this.NetState.devType = 0;
+        this.NetState.status1 = 0;
+        this.NetState.status2 = 0;
+        this.NetState.status3 = 0;
+        this.NetState.status4 = 0;
+        this.NetState.status5 = 0;
+        this.NetState.status6 = "0";
+        this.NetState.status7 = "0";
+        this.Statistics.lIP_RX = 0;
+        this.Statistics.lIP_TX = 0;
         // ulong.MaxValue means "no socket". CloseStation and CloseSocket test for it before
         // acting.
         this.Socket = ulong.MaxValue;
@@ -510,12 +503,9 @@ public unsafe partial class IPTStation : IDisposable
             }
             if (!this.Password.Equals(inPW))
             {
-                uint u4;
-                string pszLogMsg = "IptStation::Update: new password! ";
-                u4 = this.SubscriberNr;
                 if (IPTCallBackFct.IptLogMsg != null)
                 {
-                    IPTCallBackFct.IptLogHook.Trace(2, u4, pszLogMsg);
+                    IPTCallBackFct.IptLogHook.Trace(2, this.SubscriberNr, "IptStation::Update: new password! ");
                 }
                 flag = true;
                 this.Password = inPW;
@@ -613,11 +603,7 @@ public unsafe partial class IPTStation : IDisposable
     {
         this.Socket = iSocket;
         this.sQueueName = ".\\Private$\\" + this.SubscriberNr;
-        uint num = this.WatchdogTime;
-        uint num2 = this.TimeoutTime;
-        uint num3 = this.connectionLifeTime;
-        uint subscriberNr = this.SubscriberNr;
-        IPTTrace.Trace(IptDiagLvl.N, IptTL.IH, subscriberNr, "IptStation::Startup: !!!!!!!  Station  0x{0:X}  STARTUP  !!!!!!!! ", new object[] { subscriberNr });
+        IPTTrace.Trace(IptDiagLvl.N, IptTL.IH, this.SubscriberNr, "IptStation::Startup: !!!!!!!  Station  0x{0:X}  STARTUP  !!!!!!!! ", new object[] { this.SubscriberNr });
         this.LinkStatus = 1;
         this.shutdownAlreadyRunning = false;
         this.closeConnection = false;
@@ -660,15 +646,12 @@ public unsafe partial class IPTStation : IDisposable
         {
             try
             {
-                ThreadStart ts;
                 this.sendThreadIsAlive = 1;
-                ts = new ThreadStart(this.SendThread);
                 // The default stack size: a minimum-sized stack overflows in the frame code, the
                 // traces and the callbacks that run on this thread.
-                System.Threading.Thread thread1 = new System.Threading.Thread(ts);
-                this.newSendThread = thread1;
+                this.newSendThread = new System.Threading.Thread(new ThreadStart(this.SendThread));
                 // Background, so the thread does not keep the process alive.
-                thread1.IsBackground = true;
+                this.newSendThread.IsBackground = true;
                 this.newSendThread.Start();
             }
             catch (Exception exception)
@@ -686,40 +669,36 @@ public unsafe partial class IPTStation : IDisposable
         }
         if (this.DevType == 2)
         {
-            num = this.WatchdogTime;
-            if (num != 0)
+            if (this.WatchdogTime != 0)
             {
-                this.watchdogTimer.Interval = num;
+                this.watchdogTimer.Interval = this.WatchdogTime;
                 this.watchdogTimer.Enabled = true;
             }
             if (this.secureConnection)
             {
-                num3 = this.connectionLifeTime;
-                if (num3 != 0)
+                if (this.connectionLifeTime != 0)
                 {
-                    this.ConLifeTime_Timer.Interval = num3;
+                    this.ConLifeTime_Timer.Interval = this.connectionLifeTime;
                     this.ConLifeTime_Timer.Enabled = true;
                 }
             }
         }
         if (this.DevType == 1)
         {
-            num2 = this.WatchdogTime;
-            if (num2 != 0)
+            if (this.WatchdogTime != 0)
             {
                 // On the master side, the watchdog only fires if nothing resets it within watchdog
                 // plus timeout. For example, 5 min plus 1 min gives 360000 ms.
-                this.watchdogTimer.Interval = this.TimeoutTime + num2;
+                this.watchdogTimer.Interval = this.TimeoutTime + this.WatchdogTime;
                 this.watchdogTimer.Enabled = true;
             }
             if (this.secureConnection)
             {
-                num = this.connectionLifeTime;
-                if (num != 0)
+                if (this.connectionLifeTime != 0)
                 {
                     // Same padding: the station has to re-login within lifetime plus timeout. For
                     // example, 10 min plus 1 min gives 660000 ms.
-                    this.ConLifeTime_Timer.Interval = this.TimeoutTime + num;
+                    this.ConLifeTime_Timer.Interval = this.TimeoutTime + this.connectionLifeTime;
                     this.ConLifeTime_Timer.Enabled = true;
                 }
             }
@@ -728,8 +707,6 @@ public unsafe partial class IPTStation : IDisposable
 
     public void StartReceive()
     {
-        ThreadStart start;
-        System.Exception exception = null;
         // A receive thread still flagged from an earlier login blocks this one. In that case the
         // new socket is closed instead of being served.
         if ((this.recvThreadIsAlive == 0) && (this.Socket != 0UL))
@@ -737,16 +714,13 @@ public unsafe partial class IPTStation : IDisposable
             try
             {
                 this.recvThreadIsAlive = 1;
-                start = new ThreadStart(this.ReceiveThread);
-                System.Threading.Thread thread1 = new System.Threading.Thread(start);
-                this.newReceiveThread = thread1;
-                thread1.IsBackground = true;
+                this.newReceiveThread = new System.Threading.Thread(new ThreadStart(this.ReceiveThread));
+                this.newReceiveThread.IsBackground = true;
                 this.newReceiveThread.Start();
                 return;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                exception = exception2;
                 IptModule.closesocket(this.Socket);
                 this.Socket = ulong.MaxValue;
                 this.closeConnection = true;
@@ -763,13 +737,9 @@ public unsafe partial class IPTStation : IDisposable
         this.closeConnection = true;
         this.sendThreadIsAlive = 0;
         this.recvThreadIsAlive = 0;
-        uint u1;
-        string pszLogMsg = "IptStation::StartReceive: Interner Fehler -> Receive Thread von vorheriger Anmeldung muss sich zuerst korrekt beenden ";
-
-        u1 = this.SubscriberNr;
         if (IPTCallBackFct.IptLogMsg != null)
         {
-            IPTCallBackFct.IptLogHook.Trace(0x10, u1, pszLogMsg);
+            IPTCallBackFct.IptLogHook.Trace(0x10, this.SubscriberNr, "IptStation::StartReceive: Interner Fehler -> Receive Thread von vorheriger Anmeldung muss sich zuerst korrekt beenden ");
         }
     }
 
@@ -784,44 +754,33 @@ public unsafe partial class IPTStation : IDisposable
         {
             case IPTLogoutType.LogoutResponse:
             {
-                uint subscriberNr = this.SubscriberNr;
-                string str4 = "IptStation::ShutDown: Type: Logout Response empfangen !";
                 if (IPTCallBackFct.IptLogMsg != null)
                 {
-                    IPTCallBackFct.IptLogHook.Trace(1, subscriberNr, str4);
-                    break;
+                    IPTCallBackFct.IptLogHook.Trace(1, this.SubscriberNr, "IptStation::ShutDown: Type: Logout Response empfangen !");
                 }
                 break;
             }
             case IPTLogoutType.CloseConnection:
             {
-                uint num = this.SubscriberNr;
-                string str3 = "IptStation::ShutDown: Type: Connection Close Fct aufgerufen !";
                 if (IPTCallBackFct.IptLogMsg != null)
                 {
-                    IPTCallBackFct.IptLogHook.Trace(1, num, str3);
-                    break;
+                    IPTCallBackFct.IptLogHook.Trace(1, this.SubscriberNr, "IptStation::ShutDown: Type: Connection Close Fct aufgerufen !");
                 }
                 break;
             }
             case IPTLogoutType.SocketError:
             {
-                uint u2 = this.SubscriberNr;
-                string str2 = "IptStation::ShutDown: Type: Socket Fehler !";
                 if (IPTCallBackFct.IptLogMsg != null)
                 {
-                    IPTCallBackFct.IptLogHook.Trace(1, u2, str2);
-                    break;
+                    IPTCallBackFct.IptLogHook.Trace(1, this.SubscriberNr, "IptStation::ShutDown: Type: Socket Fehler !");
                 }
                 break;
             }
             case IPTLogoutType.RemoveStation:
             {
-                uint num2 = this.SubscriberNr;
-                string str5 = "IptStation::ShutDown: Type: Station soll entfernt werden !";
                 if (IPTCallBackFct.IptLogMsg != null)
                 {
-                    IPTCallBackFct.IptLogHook.Trace(1, num2, str5);
+                    IPTCallBackFct.IptLogHook.Trace(1, this.SubscriberNr, "IptStation::ShutDown: Type: Station soll entfernt werden !");
                 }
                 // Read after shutdown to decide whether the station is removed from the list.
                 this.removeStationAfterShutdown = true;
@@ -829,33 +788,26 @@ public unsafe partial class IPTStation : IDisposable
             }
             case IPTLogoutType.UnexpectedMessage:
             {
-                uint num3 = this.SubscriberNr;
-                string str6 = "IptStation::ShutDown: Type: Unexpected Message !";
                 if (IPTCallBackFct.IptLogMsg != null)
                 {
-                    IPTCallBackFct.IptLogHook.Trace(1, num3, str6);
-                    break;
+                    IPTCallBackFct.IptLogHook.Trace(1, this.SubscriberNr, "IptStation::ShutDown: Type: Unexpected Message !");
                 }
                 break;
             }
             case IPTLogoutType.MasterResetSlaveStationWithoutMessageToTCM:
             {
-                uint u1 = this.SubscriberNr;
-                string str = "IptStation::ShutDown: Type: Reset Station connection (no information to TCM) !";
                 if (IPTCallBackFct.IptLogMsg != null)
                 {
-                    IPTCallBackFct.IptLogHook.Trace(1, u1, str);
+                    IPTCallBackFct.IptLogHook.Trace(1, this.SubscriberNr, "IptStation::ShutDown: Type: Reset Station connection (no information to TCM) !");
                 }
                 this.resetStationWithoutMessageToTCM = true;
                 break;
             }
             default:
             {
-                uint num4 = this.SubscriberNr;
-                string str7 = "IptStation::ShutDown: Type: Type nicht angegeben !";
                 if (IPTCallBackFct.IptLogMsg != null)
                 {
-                    IPTCallBackFct.IptLogHook.Trace(1, num4, str7);
+                    IPTCallBackFct.IptLogHook.Trace(1, this.SubscriberNr, "IptStation::ShutDown: Type: Type nicht angegeben !");
                 }
                 break;
             }
@@ -880,16 +832,15 @@ public unsafe partial class IPTStation : IDisposable
     /// </summary>
     public void ResetWatchdogTimer()
     {
-        uint num = this.WatchdogTime;
-        if (num != 0)
+        if (this.WatchdogTime != 0)
         {
             if (this.DevType == 2)
             {
-                this.watchdogTimer.Interval = num;
+                this.watchdogTimer.Interval = this.WatchdogTime;
             }
             if (this.DevType == 1)
             {
-                this.watchdogTimer.Interval = this.TimeoutTime + num;
+                this.watchdogTimer.Interval = this.TimeoutTime + this.WatchdogTime;
             }
         }
     }
@@ -964,14 +915,12 @@ public unsafe partial class IPTStation : IDisposable
         // No watchdog request is sent while a re-login holds the link. Only the timer is re-armed.
         if (!this.reloginIsRunning)
         {
-            IptStatisticData_S iptstatisticdata_s;
-            int num = (int) IptModule.SendWatchdogRequest(this.Socket, this.sendSequenceNr, this.ScrambleKey, this.SubscriberNr, this.secureConnection, this.HCSendState);
+            uint sent = IptModule.SendWatchdogRequest(this.Socket, this.sendSequenceNr, this.ScrambleKey, this.SubscriberNr, this.secureConnection, this.HCSendState);
             this.watchdogRequestSend = true;
             // The request used the current number, so it is increased only after sending.
             this.increaseSendSeqenceNr();
-            iptstatisticdata_s = this.Statistics;
             // SendWatchdogRequest's result is added to the TX byte count.
-            iptstatisticdata_s.lIP_TX = (uint)num + iptstatisticdata_s.lIP_TX;
+            this.Statistics.lIP_TX += sent;
             this.TimeoutTimer.Interval = this.TimeoutTime;
             this.TimeoutTimer.Enabled = true;
         }
@@ -984,22 +933,18 @@ public unsafe partial class IPTStation : IDisposable
     /// </summary>
     private void TimoutEvent(object source, ElapsedEventArgs e)
     {
-        bool flag = true;
         this.TimeoutTimer.Stop();
-        if (this.watchdogRequestSend == flag)
+        if (this.watchdogRequestSend)
         {
-            uint num;
-            if (this.wachtdogResponseReceived == flag)
+            if (this.wachtdogResponseReceived)
             {
-                uint subscriberNr = this.SubscriberNr;
-                IPTTrace.Trace(IptDiagLvl.MI, IptTL.IL, subscriberNr, "IptStation::TimoutEvent: Station 0x{0:X}: Watchdog response received in the given time -> OK", new object[] { subscriberNr });
+                IPTTrace.Trace(IptDiagLvl.MI, IptTL.IL, this.SubscriberNr, "IptStation::TimoutEvent: Station 0x{0:X}: Watchdog response received in the given time -> OK", new object[] { this.SubscriberNr });
                 this.watchdogRequestSend = false;
                 this.wachtdogResponseReceived = false;
             }
             else
             {
-                num = this.SubscriberNr;
-                IPTTrace.Trace(IptDiagLvl.N, IptTL.IL, num, "IptStation::TimoutEvent: Station 0x{0:X}: Watchdog response NOT received in the given time -> station offline", new object[] { num });
+                IPTTrace.Trace(IptDiagLvl.N, IptTL.IL, this.SubscriberNr, "IptStation::TimoutEvent: Station 0x{0:X}: Watchdog response NOT received in the given time -> station offline", new object[] { this.SubscriberNr });
                 this.ShutDown(IPTLogoutType.CloseConnection);
             }
         }
@@ -1011,15 +956,13 @@ public unsafe partial class IPTStation : IDisposable
     /// </summary>
     private void WatchdogMasterEvent(object source, ElapsedEventArgs e)
     {
-        uint subscriberNr = this.SubscriberNr;
-        IPTTrace.Trace(IptDiagLvl.N, IptTL.IH, subscriberNr, "IptStation::WatchdogMasterEvent: Station 0x{0:X}: Watchdog response NOT received in the given time -> station offline", new object[] { subscriberNr });
+        IPTTrace.Trace(IptDiagLvl.N, IptTL.IH, this.SubscriberNr, "IptStation::WatchdogMasterEvent: Station 0x{0:X}: Watchdog response NOT received in the given time -> station offline", new object[] { this.SubscriberNr });
         this.ShutDownAfterSendJobIsFinished(IPTLogoutType.CloseConnection);
     }
 
     private void ConLifeTime_MasterEvent(object source, ElapsedEventArgs e)
     {
-        uint subscriberNr = this.SubscriberNr;
-        IPTTrace.Trace(IptDiagLvl.N, IptTL.IH, subscriberNr, "IptStation::WatchdogMasterEvent: Station 0x{0:X}: No Re-Login in the given Connection Lifetime from station -> station offline", new object[] { subscriberNr });
+        IPTTrace.Trace(IptDiagLvl.N, IptTL.IH, this.SubscriberNr, "IptStation::WatchdogMasterEvent: Station 0x{0:X}: No Re-Login in the given Connection Lifetime from station -> station offline", new object[] { this.SubscriberNr });
         this.ShutDownAfterSendJobIsFinished(IPTLogoutType.CloseConnection);
     }
 

@@ -492,13 +492,13 @@ public unsafe partial class IPTStation : IDisposable
     public void Update(string inLogin, string inPW, ushort inWDTime, ushort inWDIdleTime, uint devType, byte StationInfo, byte ConnectionType)
     {
         int num;
-        bool flag = false;
+        bool changed = false;
         if (this.DevType == 1)
         {
             if (!this.LoginName.Equals(inLogin))
             {
                 IPTTrace.Trace(IptDiagLvl.N, IptTL.IH, this.SubscriberNr, "IptStation::Update: new station name! old: {0} new: {1} ", new object[] { this.LoginName, inLogin });
-                flag = true;
+                changed = true;
                 this.LoginName = inLogin;
             }
             if (!this.Password.Equals(inPW))
@@ -507,7 +507,7 @@ public unsafe partial class IPTStation : IDisposable
                 {
                     IPTCallBackFct.IptLogHook.Trace(2, this.SubscriberNr, "IptStation::Update: new password! ");
                 }
-                flag = true;
+                changed = true;
                 this.Password = inPW;
             }
             // Compared in whole minutes, because inWDTime is given in minutes.
@@ -524,7 +524,7 @@ public unsafe partial class IPTStation : IDisposable
                 {
                     this.WatchdogTime = 0;
                 }
-                flag = true;
+                changed = true;
             }
             // An idle time of 0 does not disable the timeout. It falls back to one minute (60000
             // ms).
@@ -549,17 +549,17 @@ public unsafe partial class IPTStation : IDisposable
                 if (this.ConnectionType != ConnectionType)
                 {
                     this.ConnectionType = ConnectionType;
-                    flag = true;
+                    changed = true;
                 }
             }
             else if (this.ConnectionType != 7)
             {
                 this.ConnectionType = 7;
-                flag = true;
+                changed = true;
             }
             // The timeout time and DevType are not in this test, so changing only those leaves a
             // live connection open.
-            if ((flag == true) && (this.LinkStatus == 1))
+            if (changed && (this.LinkStatus == 1))
             {
                 // LinkStatus 1 is set by Startup. The connection is closed after the current send
                 // job, so that login checks the new values.

@@ -39,13 +39,13 @@ public unsafe partial class IPTStation
     /// </summary>
     private uint SendCountedFrame(byte type, uint inLength, sbyte* inData)
     {
-        uint num = IptModule.SendFrame(this.Socket, type, this.sendSequenceNr, this.ScrambleKey, this.SubscriberNr, inLength, inData, this.secureConnection, this.HCSendState);
-        if (num != 0)
+        uint sent = IptModule.SendFrame(this.Socket, type, this.sendSequenceNr, this.ScrambleKey, this.SubscriberNr, inLength, inData, this.secureConnection, this.HCSendState);
+        if (sent != 0)
         {
             this.increaseSendSeqenceNr();
-            this.incrementStatisticTX(num);
+            this.incrementStatisticTX(sent);
         }
-        return num;
+        return sent;
     }
 
     /// <summary>
@@ -97,7 +97,7 @@ public unsafe partial class IPTStation
             }
             System.Threading.Monitor.Enter(this.receiveSema);
             this.increaseRecvSeqenceNr();
-            this.incrementStatisticRX((uint)(10 + data.Length));
+            this.incrementStatisticRX((uint)(IptModule.HeaderLength + data.Length));
             // Any frame counts as a sign of life.
             this.ResetWatchdogTimer();
             IPTTrace.Trace(IptDiagLvl.MI, IptTL.IL, this.SubscriberNr, "IptStation::ReceiveThread: frame type {0} received ", new object[] { type });

@@ -16,7 +16,7 @@ public static unsafe partial class IptModule
     public const byte FrameWatchdogResponse = 3;
     public const byte FrameReLoginRequest = 4;
     public const byte FrameReLoginResponse = 5;
-    private const int HeaderLength = 10;
+    public const int HeaderLength = 10;
     // One lock for every send, so that frames do not interleave and keystream order is wire order.
     private static readonly object sendLock = new object();
 
@@ -43,12 +43,12 @@ public static unsafe partial class IptModule
                 int sent = 0;
                 while (sent < frame.Length)
                 {
-                    int num = IptModule.send(socket, p + sent, frame.Length - sent);
-                    if (num <= 0)
+                    int count = IptModule.send(socket, p + sent, frame.Length - sent);
+                    if (count <= 0)
                     {
                         return 0;
                     }
-                    sent += num;
+                    sent += count;
                 }
             }
         }
@@ -128,12 +128,12 @@ public static unsafe partial class IptModule
             int received = 0;
             while (received < buffer.Length)
             {
-                int num = IptModule.recv(socket, p + received, buffer.Length - received);
-                if (num <= 0)
+                int count = IptModule.recv(socket, p + received, buffer.Length - received);
+                if (count <= 0)
                 {
                     return false;
                 }
-                received += num;
+                received += count;
             }
         }
         return true;
